@@ -96,9 +96,7 @@ namespace TorraDor
 									var content = Encoding.UTF8.GetString((byte[])value).Replace("\0", "");
 									foreach (var addin in addins)
 									{
-										// A value may match more than one name; a second delete
-										// then fails and is logged as an error without stopping
-										// the loop.
+										// A value that names more than one loader is deleted once.
 										if (content.Contains(addin))
 										{
 											try
@@ -110,6 +108,7 @@ namespace TorraDor
 											{
 												Log("Disabled item entry for PowerPoint " + version + " could not be removed (" + (wow6432 ? "WOW6432" : "") + ").", ex);
 											}
+											break;
 										}
 									}
 								}
@@ -496,8 +495,8 @@ namespace TorraDor
 			}
 		}
 		/// <summary>
-		/// Deletes the parent of path when it has no entries at all. The check only runs while path
-		/// itself still exists, so a folder that was already removed leaves its parent in place.
+		/// Deletes the parent of path when it has no entries at all. The check only runs once path
+		/// itself is gone, so a parent that still holds path or anything else stays in place.
 		/// </summary>
 		private static void DeleteParentFolderIfEmpty(string path)
 		{
@@ -507,10 +506,10 @@ namespace TorraDor
 			try
 			{
 				var dirInfo = new DirectoryInfo(path);
-				if (dirInfo.Exists)
+				if (!dirInfo.Exists)
 				{
 					var parentDirInfo = dirInfo.Parent;
-					if (parentDirInfo != null && Directory.GetFileSystemEntries(parentDirInfo.FullName).Length == 0)
+					if (parentDirInfo != null && parentDirInfo.Exists && Directory.GetFileSystemEntries(parentDirInfo.FullName).Length == 0)
 					{
 						Log("Parent folder is empty: " + parentDirInfo.FullName);
 						DeleteFolder(parentDirInfo.FullName);
