@@ -1,7 +1,8 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
 
 namespace TorraDor
 {
@@ -13,6 +14,8 @@ namespace TorraDor
 	{
 		private static readonly UIntPtr HkeyUsers = new UIntPtr(0x80000003u);
 		private const int SePrivilegeEnabled = 2;
+		private const int TokenAdjustPrivileges = 0x20;
+		private const int TokenQuery = 8;
 
 		[StructLayout(LayoutKind.Sequential, Pack = 4)]
 		private struct TokenPrivileges
@@ -22,11 +25,14 @@ namespace TorraDor
 			public int Attributes;
 		}
 
+		[DllImport("advapi32.dll", SetLastError = true)]
+		private static extern bool OpenProcessToken(IntPtr processHandle, int desiredAccess, out SafeAccessTokenHandle tokenHandle);
+
 		[DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
 		private static extern bool LookupPrivilegeValue(string lpSystemName, string lpName, out long lpLuid);
 
 		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TokenPrivileges newState, int bufferLength, IntPtr previousState, IntPtr returnLength);
+		private static extern bool AdjustTokenPrivileges(SafeAccessTokenHandle tokenHandle, bool disableAllPrivileges, ref TokenPrivileges newState, int bufferLength, IntPtr previousState, IntPtr returnLength);
 
 		[DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
 		private static extern int RegLoadKey(UIntPtr hKey, string lpSubKey, string lpFile);
@@ -40,13 +46,16 @@ namespace TorraDor
 		/// </summary>
 		public static void AdjustPrivileges()
 		{
-			using (var identity = WindowsIdentity.GetCurrent(TokenAccessLevels.AdjustPrivileges | TokenAccessLevels.Query))
+			SafeAccessTokenHandle token;
+			if (!OpenProcessToken(Process.GetCurrentProcess().Handle, TokenAdjustPrivileges | TokenQuery, out token))
+				throw new Win32Exception();
+			using (token)
 			{
-				EnablePrivilege(identity.Token, "SeRestorePrivilege");
-				EnablePrivilege(identity.Token, "SeBackupPrivilege");
+				EnablePrivilege(token, "SeRestorePrivilege");
+				EnablePrivilege(token, "SeBackupPrivilege");
 			}
 		}
-		private static void EnablePrivilege(IntPtr token, string privilege)
+		private static void EnablePrivilege(SafeAccessTokenHandle token, string privilege)
 		{
 			var state = new TokenPrivileges { PrivilegeCount = 1, Attributes = SePrivilegeEnabled };
 			if (!LookupPrivilegeValue(null, privilege, out state.Luid) || !AdjustTokenPrivileges(token, false, ref state, 0, IntPtr.Zero, IntPtr.Zero))

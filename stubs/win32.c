@@ -115,3 +115,9 @@ int AdjustTokenPrivileges(void *token, int disableAll, void *newState, unsigned 
 {
 	return 1;
 }
+
+int OpenProcessToken(void *process, unsigned access, void **token)
+{
+	*token = (void *)(intptr_t)1;
+	return 1;
+}
