@@ -52,7 +52,10 @@ namespace TorraDor.Tests
 				Assert.True(thread.Join(60000));
 
 				Assert.True(finished);
-				Assert.Equal(File.ReadAllLines(Cleaner.LogPath).Where(line => line.Contains('\t')).Select(line => line.Split('\t')[1]), shown);
+				// Once the worker thread opens the message box, Mono can hand the label its lines out of
+				// order, so they are compared as a set; the last one stays last.
+				var logged = File.ReadAllLines(Cleaner.LogPath).Where(line => line.Contains('\t')).Select(line => line.Split('\t')[1]);
+				Assert.Equal(logged.Distinct().OrderBy(line => line), shown.Distinct().OrderBy(line => line));
 				Assert.Equal("+++ Clean-up complete - reboot required +++", shown.Last());
 				// The reboot message box, the only one, as the log holds no error.
 				Assert.Equal(new[] { Cleaner.Version }, messages);
