@@ -92,7 +92,7 @@ namespace TorraDor
 		{
 			var error = RegLoadKey(HkeyUsers, name, path);
 			if (error != 0)
-				throw new Win32Exception(error, "Could not load " + path);
+				throw new Win32Exception(error, "Could not load " + path + " (error " + error + ")");
 		}
 	}
 }
