@@ -17,10 +17,10 @@ namespace TorraDor.Tests
 					installer + @"UserData\S-1-5-18\Components\C1", installer + @"UserData\S-1-5-18\Products\" + Sandbox.ProductCode,
 					@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Sandbox.MsiCode, installer + @"UpgradeCodes\D2D5C193D06DF7A4DB11543E49FFD889",
 					@"Software\Microsoft\Office\PowerPoint\Addins\ee4pNET.AddIn",
-					@"Software\Classes\CLSID\{EE000001-3942-40F3-84CC-9F79304AF198}", @"Software\Classes\ee4pNET.TaskPane" };
+					@"Software\Classes\CLSID\{EE000001-3942-40F3-84CC-9F79304AF198}", @"Software\Classes\ee4pNET.TaskPane",
+					@"Software\Classes\Installer\UpgradeCodes\D2D5C193D06DF7A4DB11543E49FFD889" };
 				foreach (var key in removed)
 					box.Key(box.Hklm, key, Sandbox.ProductCode, "");
-				box.Key(box.Hklm, @"Software\Classes\Installer\UpgradeCodes\D2D5C193D06DF7A4DB11543E49FFD889", Sandbox.ProductCode, "");
 				box.Key(box.Hklm, installer + @"UserData\S-1-5-18\Components\C2", "FEDCBA9876543210FEDCBA9876543210", "");
 				var msiFolder = box.Folder(@"Windows\Installer\" + Sandbox.MsiCode);
 				var programFolder = box.Folder("ProgramFiles") + @"\" + Sandbox.Product + @"\Program\";
@@ -35,7 +35,6 @@ namespace TorraDor.Tests
 				Assert.DoesNotContain("Unexpected error", log);
 				Assert.DoesNotContain("+++ Cleaning users +++", log);
 				Assert.All(removed, key => Assert.False(box.Has(box.Hklm, key), key));
-				Assert.False(box.Has(box.Hklm, @"Software\Classes\Installer\UpgradeCodes\D2D5C193D06DF7A4DB11543E49FFD889"));
 				Assert.True(box.Has(box.Hklm, installer + @"UserData\S-1-5-18\Components\C2"));
 				var folders = box.Values(box.Hklm, installer + "Folders");
 				Assert.DoesNotContain(msiFolder, folders);

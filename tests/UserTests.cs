@@ -32,7 +32,6 @@ namespace TorraDor.Tests
 				var log = box.Run("/u");
 
 				Assert.DoesNotContain("+++ Cleaning machine +++", log);
-
 				foreach (var sid in new[] { loaded, unloaded })
 				{
 					Assert.Contains("+++ Cleaning user with SID " + sid, log);
