@@ -205,7 +205,9 @@ namespace TorraDor
 			// The short pause lets the removals above settle before the emptiness check on the
 			// parent folders.
 			Thread.Sleep(500);
+			DeleteParentFolderIfEmpty(Path.Combine(localProgramPath, "Program"));
 			DeleteParentFolderIfEmpty(localProgramPath);
+			DeleteParentFolderIfEmpty(Path.Combine(roamingProgramPath, "Program"));
 			DeleteParentFolderIfEmpty(roamingProgramPath);
 			using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64))
 			using (var userKey = baseKey.OpenSubKey(hive, true))

@@ -35,7 +35,8 @@ namespace TorraDor.Tests
 				foreach (var sid in new[] { loaded, unloaded })
 				{
 					Assert.Contains("+++ Cleaning user with SID " + sid, log);
-					Assert.False(Directory.Exists(Path.Combine(box.Root, "Users", sid, @"AppData/Local/TellaNix/TellaNix for presentations/Program")));
+					// The program folder goes, and with it the product and vendor folders it leaves empty.
+					Assert.False(Directory.Exists(Path.Combine(box.Root, "Users", sid, @"AppData/Local/TellaNix")));
 					Assert.False(box.Has(box.Hklm, UserData + sid + @"\Products\" + Sandbox.ProductCode));
 				}
 				foreach (var hive in hives)
