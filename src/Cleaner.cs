@@ -238,17 +238,17 @@ namespace TorraDor
 											}
 								}
 
-								var k = @"Software\Microsoft\Windows\CurrentVersion\Installer\UserData\" + sid + @"\Components";
-								using (var componentsKey = machineKey.OpenSubKey(k))
+								var componentsPath = @"Software\Microsoft\Windows\CurrentVersion\Installer\UserData\" + sid + @"\Components";
+								using (var componentsKey = machineKey.OpenSubKey(componentsPath))
 								{
 									if (componentsKey != null)
 										foreach (var component in componentsKey.GetSubKeyNames())
-											using (var kk = componentsKey.OpenSubKey(component))
+											using (var componentKey = componentsKey.OpenSubKey(component))
 											{
 												// A component belongs to this product when it has a
 												// string value named after the packed product code.
-												if (kk != null && kk.GetValue(productCode) is string)
-													DeleteKey(machineKey, k, component);
+												if (componentKey != null && componentKey.GetValue(productCode) is string)
+													DeleteKey(machineKey, componentsPath, component);
 											}
 								}
 
@@ -339,15 +339,15 @@ namespace TorraDor
 											}
 								}
 
-								var k = @"Software\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components";
-								using (var componentsKey = baseKey64.OpenSubKey(k))
+								var componentsPath = @"Software\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components";
+								using (var componentsKey = baseKey64.OpenSubKey(componentsPath))
 								{
 									if (componentsKey != null)
 										foreach (var component in componentsKey.GetSubKeyNames())
-											using (var kk = componentsKey.OpenSubKey(component))
+											using (var componentKey = componentsKey.OpenSubKey(component))
 											{
-												if (kk != null && kk.GetValue(productCode) is string)
-													DeleteKey(baseKey64, k, component);
+												if (componentKey != null && componentKey.GetValue(productCode) is string)
+													DeleteKey(baseKey64, componentsPath, component);
 											}
 								}
 
