@@ -537,12 +537,11 @@ namespace TorraDor
 			try
 			{
 				using (var file = new StreamWriter(LogPath, true))
-					if (file != null)
-					{
-						file.WriteLine(String.Join("\t", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), message));
-						if (e != null)
-							file.WriteLine(e);
-					}
+				{
+					file.WriteLine(String.Join("\t", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), message));
+					if (e != null)
+						file.WriteLine(e);
+				}
 			}
 			catch { }
 		}
